@@ -43,7 +43,12 @@ namespace LongerLauncher_velbetro
             Place(notices, 12, 36, 360, 296);
             notices.Columns.Add("", 270);
             notices.Columns.Add("", 80);
-            notices.ItemActivate += (s, e) => { var id = notices.SelectedItems[0].Tag; if (id != null) Open(cfg.NoticePage((int)id)); };
+            notices.ItemActivate += (s, e) =>
+            {
+                var id = notices.SelectedItems[0].Tag;
+                try { if (id != null) Process.Start(cfg.NoticePage((int)id)); }
+                catch { /* 브라우저 없음 */ }
+            };
             Place(new Label { Text = T.WhatsNew, Font = bold }, 388, 12, 360, 20);
             Place(banner, 388, 36, 360, 296);
             Place(maintenance, 12, 340, 736, 20);
@@ -157,12 +162,6 @@ namespace LongerLauncher_velbetro
                     { WorkingDirectory = LauncherConfig.GameDir });
             }
             catch { MessageBox.Show(T.StartFail, T.Title, MessageBoxButtons.OK, MessageBoxIcon.Error); }
-        }
-
-        static void Open(string url)
-        {
-            try { Process.Start(url); }
-            catch { /* 브라우저 없음 */ }
         }
     }
 }

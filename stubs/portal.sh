@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 if ! dpkg -s ca-certificates-mono >/dev/null 2>&1; then apt-get update && apt-get install -y ca-certificates-mono; fi
 mkdir -p certs
 if [ ! -f certs/portal.key ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=Longer stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=Longer stand-in CA $(date +%s)" \
     -keyout certs/ca.key -out certs/ca.crt -addext basicConstraints=critical,CA:TRUE
   openssl req -newkey rsa:2048 -nodes -subj "/CN=portal.example" -keyout certs/portal.key -out certs/portal.csr
   printf 'subjectAltName=DNS:portal.example,DNS:us.portal.example\n' > certs/san.ext
