@@ -25,6 +25,7 @@ namespace LongerLauncher_velbetro
         readonly Button play = new Button { Text = T.Start, Enabled = false };
         Manifest manifest;          // 최신 상태가 된 매니페스트 (null = 아직 확인 전/실패)
         bool inMaintenance;
+        readonly Font bold;
         LaunchRequest request;      // longer:// 링크 또는 두 번째 런처가 남긴 티켓 — 한 번만 사용
 
         public MainForm(LauncherConfig cfg, LaunchRequest startupReq)
@@ -38,7 +39,7 @@ namespace LongerLauncher_velbetro
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
 
-            var bold = new Font(Font, FontStyle.Bold);
+            bold = new Font(Font, FontStyle.Bold);
             Place(new Label { Text = T.Notices, Font = bold }, 12, 12, 360, 20);
             Place(notices, 12, 36, 360, 296);
             notices.Columns.Add("", 270);
@@ -86,7 +87,7 @@ namespace LongerLauncher_velbetro
                     var item = notices.Items.Add(n.Title);
                     item.SubItems.Add((n.CreatedAt ?? "").Split('T')[0]);
                     item.Tag = n.Id;
-                    if (n.IsPinned) item.Font = new Font(notices.Font, FontStyle.Bold);
+                    if (n.IsPinned) item.Font = bold;
                 }
                 if (list.Length == 0) notices.Items.Add(T.NoNotices);
             }
