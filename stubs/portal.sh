@@ -12,6 +12,8 @@ if [ ! -f certs/portal.key ]; then
   printf 'subjectAltName=DNS:portal.example,DNS:us.portal.example\n' > certs/san.ext
   openssl x509 -req -in certs/portal.csr -CA certs/ca.crt -CAkey certs/ca.key -CAcreateserial -days 365 \
     -extfile certs/san.ext -out certs/portal.crt
+fi
+if ! cmp -s certs/ca.crt /usr/local/share/ca-certificates/longer-stand-in-ca.crt; then   # another checkout's CA
   cp certs/ca.crt /usr/local/share/ca-certificates/longer-stand-in-ca.crt
   update-ca-certificates
 fi
