@@ -8,9 +8,9 @@ namespace LongerLauncher_velbetro
         [STAThread]
         static void Main(string[] args)
         {
-            // TLS 1.2/1.3 강제 (구형 .NET Fx 안전망)
+            // TLS 1.2 강제 (구형 .NET Fx 안전망). Tls13을 함께 강제하면 TLS 1.3이 없는 구형 Windows에서는 협상이 실패함
             System.Net.ServicePointManager.SecurityProtocol =
-                System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls13;
+                System.Net.SecurityProtocolType.Tls12;
 
             var cfg = LauncherConfig.Load();
             T.En = cfg.Region == "us";
