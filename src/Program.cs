@@ -21,16 +21,16 @@ namespace LongerLauncher_velbetro
                 Environment.Exit(SelfTest.Run(cfg));
             }
 
-            // 방어 5 — 매 실행마다 자가 설치를 확인하고 필요하면 설치된 위치에서 재실행.
+            // 매 실행마다 자가 설치를 확인하고 필요하면 설치된 위치에서 재실행.
             if (Installer.InstallAndRelaunchIfNeeded(args)) return;
 
             Installer.CleanupOld();   // 남은 new/old 빌드 정리
 
-            // 방어 11 — longerlauncher:// 프로토콜 등록(사이트·Discord 딥링크)
+            // longerlauncher:// 프로토콜 등록(사이트·Discord 딥링크)
             LaunchRequest.RegisterProtocol();
             var startupReq = LaunchRequest.FromArgs(args);
 
-            // 방어 10 — 중복 실행 방지: 이미 떠 있으면 deep-link를 저장하거나 안내 후 종료.
+            // 중복 실행 방지: 이미 떠 있으면 deep-link를 저장하거나 안내 후 종료.
             // "--wait"(자가 재실행 신규 프로세스)면 이전 인스턴스가 mutex를 놓을 때까지 잠시 대기 —
             // 안 그러면 신규 인스턴스가 곧장 종료돼 UI가 없어짐.
             bool createdNew;

@@ -5,7 +5,7 @@ using System.Text;
 
 namespace LongerLauncher_velbetro
 {
-    // 매니페스트 서명 검증(방어 3). manifest.json 본문의 SHA-256 으로 서명 파일 이름을 정한다
+    // 매니페스트 서명 검증. manifest.json 본문의 SHA-256 으로 서명 파일 이름을 정한다
     // (sig/<sha256>.sig, base64 of raw r||s). 공개키는 P-256 X/Y 좌표로 하드코딩.
     public static class Signature
     {
