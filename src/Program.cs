@@ -26,7 +26,7 @@ namespace LongerLauncher_velbetro
 
             Installer.CleanupOld();   // 남은 new/old 빌드 정리
 
-            // longerlauncher:// 프로토콜 등록(사이트·Discord 딥링크)
+            // longer:// 프로토콜 등록(사이트·Discord 딥링크)
             LaunchRequest.RegisterProtocol();
             var startupReq = LaunchRequest.FromArgs(args);
 

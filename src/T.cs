@@ -1,6 +1,6 @@
 namespace LongerLauncher_velbetro
 {
-    // 문자열. LauncherConfig의 region("" = KO, "us" = EN)에 따라 표시.
+    // 문자열. LauncherConfig의 region("kr" = KO, "us" = EN)에 따라 표시.
     public static class T
     {
         public static bool En;
